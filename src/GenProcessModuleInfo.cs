@@ -121,9 +121,9 @@ namespace GenProcessModuleInfo
                   // Makes "C:\Bin" match only modules inside that folder, not sibling folders such
                   // as "C:\Binaries". It is checked each pass, but after the first process the
                   // separator is already present.
-                  if (!binFolder.EndsWith("\\"))
+                  if (!binFolder.EndsWith(Path.DirectorySeparatorChar))
                   {
-                     binFolder += "\\";
+                     binFolder += Path.DirectorySeparatorChar;
                   }
                }
                // Level 1: Processes

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Xml.Linq;
 using Xunit;
 
@@ -41,6 +42,21 @@ namespace GenProcessModuleInfo.Tests
          Assert.Equal(0, Run("-o", outFile));
          XElement own = XElement.Load(outFile).Elements("Process").Single(p => (int)p.Attribute("ID") == Environment.ProcessId);
          Assert.NotEmpty(own.Elements("Module"));
+      }
+
+      [Fact]
+      public void FolderListsOnlyModulesInsideIt()
+      {
+         string runtimeDir = RuntimeEnvironment.GetRuntimeDirectory();
+         string outFile = Path.Combine(dir, "out.xml");
+         Assert.Equal(0, Run("-f", runtimeDir, "-o", outFile));
+         XElement processes = XElement.Load(outFile);
+         Assert.Contains(processes.Elements("Process"), p => (int)p.Attribute("ID") == Environment.ProcessId);
+         Assert.All(processes.Descendants("Module"), m => Assert.StartsWith(runtimeDir, (string)m.Attribute("FilePath")));
+
+         string emptyDir = Directory.CreateDirectory(Path.Combine(dir, "empty")).FullName;
+         Assert.Equal(0, Run("-f", emptyDir, "-o", outFile));
+         Assert.Empty(XElement.Load(outFile).Elements("Process"));
       }
 
       [Fact]
