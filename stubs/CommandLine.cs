@@ -26,6 +26,10 @@ namespace CommandLine
    [AttributeUsage(AttributeTargets.Property)]
    public class ParserStateAttribute : Attribute
    {
+      internal static PropertyInfo PropertyOf(object options)
+      {
+         return options.GetType().GetProperties().FirstOrDefault(p => p.IsDefined(typeof(ParserStateAttribute)));
+      }
    }
 
    [AttributeUsage(AttributeTargets.Method)]
@@ -94,7 +98,7 @@ namespace CommandLine
             }
          }
 
-         PropertyInfo stateProperty = properties.FirstOrDefault(p => p.IsDefined(typeof(ParserStateAttribute)));
+         PropertyInfo stateProperty = ParserStateAttribute.PropertyOf(options);
          if (stateProperty != null)
          {
             stateProperty.SetValue(options, state);
@@ -149,7 +153,7 @@ namespace CommandLine.Text
 
       private static List<string> ErrorsOf(object options)
       {
-         PropertyInfo stateProperty = options.GetType().GetProperties().FirstOrDefault(p => p.IsDefined(typeof(ParserStateAttribute)));
+         PropertyInfo stateProperty = ParserStateAttribute.PropertyOf(options);
          IParserState state = stateProperty == null ? null : stateProperty.GetValue(options) as IParserState;
          return state == null ? new List<string>() : state.Errors;
       }
